@@ -70,7 +70,7 @@ internal static class AppDataPaths
         throw new IOException("DalneTra could not create a writable data directory.", failures.LastOrDefault());
     }
 
-    private static string? ReadArgumentValue(string name)
+    internal static string? ReadArgumentValue(string name)
     {
         string[] args = Environment.GetCommandLineArgs();
         // Index 0 is the executable path, so scanning starts at 1; the first match wins.
