@@ -130,14 +130,14 @@ public sealed class StubMailServer : IAsyncDisposable
                 page = 1,
                 page_size = 50,
                 count = messages.Count,
-                messages = messages.Select(item => new { id = item.Id, mailbox = item.Mailbox, from = $"{item.Mail.FromName} <{item.Mail.From}>", subject = item.Mail.Subject, date = item.CreatedAt, size = item.Size })
+                messages = messages.Select(item => new { id = item.Id, mailbox = item.Mailbox, from = item.Sender, subject = item.Mail.Subject, date = item.CreatedAt, size = item.Size })
             }, Json);
         }));
         api.MapGet("/message/{id}", (string id, string mailbox) => WithCatchMessage(id, mailbox, message => Results.Json(new
         {
             id = message.Id,
             mailbox = message.Mailbox,
-            from = $"{message.Mail.FromName} <{message.Mail.From}>",
+            from = message.Sender,
             to = new[] { message.Mailbox },
             subject = message.Mail.Subject,
             date = message.CreatedAt,
@@ -306,6 +306,8 @@ public sealed class StubMailServer : IAsyncDisposable
     private sealed record StoredMessage(string Id, string Provider, string AccountId, string Mailbox, Delivery Mail, List<StoredAttachment> Attachments, DateTimeOffset CreatedAt)
     {
         public bool Seen { get; set; }
+        /// <summary>catchmail.io sends the sender as one string.</summary>
+        public string Sender => $"{Mail.FromName} <{Mail.From}>";
         public int Size => Mail.Text.Length + Mail.Html.Length + Attachments.Sum(item => item.Content.Length);
     }
 }
