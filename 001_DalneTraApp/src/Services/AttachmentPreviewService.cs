@@ -61,7 +61,7 @@ public sealed class AttachmentPreviewService(MailTmClient client)
     /// </summary>
     private static string SafeFileName(string name)
     {
-        var invalid = Path.GetInvalidFileNameChars().Append('\\').Append('/').ToHashSet();
+        var invalid = Path.GetInvalidFileNameChars().ToHashSet();
         var safe = new string(Path.GetFileName(name.Replace('\\', '/')).Select(character => invalid.Contains(character) ? '_' : character).ToArray()).Trim(' ', '.');
         return safe.Length == 0 ? "attachment" : safe;
     }
