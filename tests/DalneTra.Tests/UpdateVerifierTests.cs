@@ -35,6 +35,10 @@ public sealed class UpdateVerifierTests : IDisposable
         malformed.Sha256 = "zz" + malformed.Sha256[2..];
         Assert.False(UpdateVerifier.VerifyFile(path, malformed, publicKey));
 
+        var plainHttp = TestSigning.SignedManifest(key, "2.1.0", File.ReadAllBytes(path));
+        plainHttp.Url = "http://updates.example/setup.exe";
+        Assert.False(UpdateVerifier.VerifyFile(path, plainHttp, publicKey));
+
         File.WriteAllBytes(path, [1, 2, 3, 5]);
         Assert.False(UpdateVerifier.VerifyFile(path, manifest, publicKey));
     }

@@ -51,7 +51,7 @@ public static class UpdateVerifier
             rsa.ImportFromPem(publicKeyPem);
             return rsa.VerifyData(payload, Convert.FromBase64String(manifest.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
         }
-        catch (Exception exception) when (exception is FormatException or CryptographicException or IOException)
+        catch (Exception exception) when (exception is FormatException or CryptographicException or IOException or InvalidDataException)
         {
             return false;
         }
