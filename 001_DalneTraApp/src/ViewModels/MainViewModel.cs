@@ -98,12 +98,6 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         _monitor.MailboxSyncStarted += OnMailboxSyncStarted;
         _monitor.MailboxSynced += OnMailboxSynced;
         _notifications.ActionRequested += OnNotificationAction;
-        // Actions that came in before this view model subscribed, such as a toast click that
-        // launched the app, are replayed here once the handler is attached.
-        foreach (var action in _notifications.TakePendingActions())
-        {
-            OnNotificationAction(_notifications, action);
-        }
         // Window and tray events can be raised from the native message loop. Each handler is
         // queued on the dispatcher before it touches view model state.
         _nativeWindow.NewMailboxRequested += (_, _) => _dispatcher.TryEnqueue(() => CreateMailboxCommand.Execute(null));
@@ -574,6 +568,13 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             // Set only after restore and startup setup, so the selection changes above neither
             // save nor trigger extra syncs.
             _initialized = true;
+            // Actions that came in before this view model subscribed, such as a toast click that
+            // launched the app, are replayed only now: the mailbox and message they name are
+            // found only once the state is restored.
+            foreach (var action in _notifications.TakePendingActions())
+            {
+                OnNotificationAction(_notifications, action);
+            }
 
             // On first run there is nothing to show, so a mailbox is created right away instead of
             // leaving the window empty.
