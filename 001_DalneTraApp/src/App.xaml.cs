@@ -27,6 +27,7 @@ public sealed partial class App : Application
         // still leaves a trace.
         StartupDiagnostics.Write("App constructor entered", null, null);
         InitializeComponent();
+        DispatcherShutdownMode = DispatcherShutdownMode.OnExplicitShutdown;
         UnhandledException += OnUnhandledException;
         StartupDiagnostics.Write("App initialized", null, null);
     }
