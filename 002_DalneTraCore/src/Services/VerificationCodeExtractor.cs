@@ -93,7 +93,7 @@ public static partial class VerificationCodeExtractor
 
     [GeneratedRegex("код|парол|подтверж|провер|однораз|code|otp|pin|verify|verification|security", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex KeywordRegex();
-    [GeneratedRegex(@"(?:19|20)\d{2}")]
+    [GeneratedRegex(@"^(?:19|20)\d{2}$")]
     private static partial Regex YearRegex();
     [GeneratedRegex(@"(?<!\d)\d{3}[ -]\d{3}(?!\d)")]
     private static partial Regex GroupedDigitsRegex();
