@@ -1667,6 +1667,11 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         catch (OperationCanceledException)
         {
         }
+        catch (Exception exception)
+        {
+            StartupDiagnostics.Write("Deferred state save failed", exception);
+            _dispatcher.TryEnqueue(() => ShowError("Не удалось сохранить локальные данные. Подробности записаны в startup.log."));
+        }
     }
 
     /// <summary>
