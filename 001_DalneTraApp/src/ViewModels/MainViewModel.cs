@@ -1198,7 +1198,6 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             return;
         }
 
-        HasError = false;
         mailbox.SyncStatus = $"Обновлено {result.SyncedAt:HH:mm:ss}";
         // Existing view models are reused by id, so DetectedCode and the selected instance survive
         // a sync. Messages missing from the result are dropped, and the order follows the server
@@ -1220,13 +1219,14 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         _messagesByMailbox[mailbox.Id] = updated;
         _state.CachedMessages[mailbox.Id] = updated.Select(item => item.Summary).ToList();
         UpdateMailboxCounts(mailbox, updated);
-        IsConnected = true;
-        ConnectionText = "СЕРВИС РАБОТАЕТ";
-        ConnectionDetail = $"{mailbox.Session.ProviderId} · обновлено {result.SyncedAt:HH:mm:ss}";
         LastSyncText = $"Обновлено {result.SyncedAt:HH:mm:ss}";
 
         if (SelectedMailbox?.Id == mailbox.Id)
         {
+            HasError = false;
+            IsConnected = true;
+            ConnectionText = "СЕРВИС РАБОТАЕТ";
+            ConnectionDetail = $"{mailbox.Session.ProviderId} · обновлено {result.SyncedAt:HH:mm:ss}";
             ApplyMessageFilter(preserveSelection: true);
         }
         // Notifications run fire-and-forget, one per new message, so a slow detail fetch does not
