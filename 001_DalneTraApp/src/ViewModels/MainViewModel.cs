@@ -37,6 +37,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     private bool _isLoadingMessage;
     private bool _isConnected;
     private bool _initialized;
+    private bool _clockTickRunning;
     private bool _isEmpty = true;
     private bool _hasError;
     private string _errorText = "";
@@ -1451,6 +1452,13 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
 
     private async Task RunClockTickAsync()
     {
+        // A provider delete can outlast the 30 s interval; an overlapping tick would remove the
+        // same expired mailbox again, so it is skipped.
+        if (_clockTickRunning)
+        {
+            return;
+        }
+        _clockTickRunning = true;
         try
         {
             foreach (var mailbox in Mailboxes)
@@ -1491,6 +1499,10 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         {
             StartupDiagnostics.Write("Mailbox lifetime timer failed", exception);
             ShowError(ToUserMessage(exception));
+        }
+        finally
+        {
+            _clockTickRunning = false;
         }
     }
 
