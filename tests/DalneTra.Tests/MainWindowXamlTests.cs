@@ -12,7 +12,7 @@ namespace DalneTra.Tests;
 public sealed class MainWindowXamlTests
 {
     private static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
-    private static readonly string AppFolder = Path.Combine(RepositoryRoot(), "001_DalneTraApp", "src");
+    private static readonly string AppFolder = Path.Combine(RepositoryRoot(), "src", "DalneTra.App");
     private readonly XDocument _xaml = XDocument.Load(Path.Combine(AppFolder, "MainWindow.xaml"));
     private readonly string _codeBehind = File.ReadAllText(Path.Combine(AppFolder, "MainWindow.xaml.cs"));
 
