@@ -25,16 +25,16 @@ public sealed partial class App : Application
     {
         // This entry is written before InitializeComponent so a failure while loading resources
         // still leaves a trace.
-        StartupDiagnostics.Write("App constructor entered", null, null);
+        StartupDiagnostics.Write("App constructor entered");
         InitializeComponent();
         DispatcherShutdownMode = DispatcherShutdownMode.OnExplicitShutdown;
         UnhandledException += OnUnhandledException;
-        StartupDiagnostics.Write("App initialized", null, null);
+        StartupDiagnostics.Write("App initialized");
     }
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
-        StartupDiagnostics.Write("OnLaunched entered", null, null);
+        StartupDiagnostics.Write("OnLaunched entered");
         try
         {
             _smokeTest = StartupDiagnostics.IsSmokeTest;
@@ -63,7 +63,7 @@ public sealed partial class App : Application
             }
 
             _window = new MainWindow();
-            StartupDiagnostics.Write("Main window object created", null, null);
+            StartupDiagnostics.Write("Main window object created");
             _nativeWindow = new NativeWindowService(_window);
 
             var mailClient = new MailTmClient(null, null);
@@ -112,7 +112,7 @@ public sealed partial class App : Application
                 }
 
                 _window.Activate();
-                StartupDiagnostics.Write("Main window activated", null, null);
+                StartupDiagnostics.Write("Main window activated");
             }
         }
         catch (Exception exception)
@@ -121,7 +121,7 @@ public sealed partial class App : Application
             // run unattended.
             if (_smokeTest)
             {
-                StartupDiagnostics.Write("SMOKE_TEST_FAIL: launch", exception, null);
+                StartupDiagnostics.Write("SMOKE_TEST_FAIL: launch", exception);
                 Environment.ExitCode = 1;
             }
             else
@@ -183,7 +183,7 @@ public sealed partial class App : Application
         }
         catch (Exception failure)
         {
-            StartupDiagnostics.Write("SMOKE_TEST_FAIL: UI verification", failure, null);
+            StartupDiagnostics.Write("SMOKE_TEST_FAIL: UI verification", failure);
             Environment.ExitCode = 1;
         }
 
@@ -320,7 +320,7 @@ public sealed partial class App : Application
             // The exception is marked handled so the failure is logged and the exit code set
             // before the window exits.
             args.Handled = true;
-            StartupDiagnostics.Write("SMOKE_TEST_FAIL: unhandled WinUI exception", args.Exception, null);
+            StartupDiagnostics.Write("SMOKE_TEST_FAIL: unhandled WinUI exception", args.Exception);
             Environment.ExitCode = 1;
             _nativeWindow?.Exit();
             return;
