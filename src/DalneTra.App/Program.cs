@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Threading;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -16,16 +15,16 @@ namespace DalneTra.App
         // Hold a strong reference for the app's lifetime.
         private static App _app;
 
-        [global::System.STAThreadAttribute]
+        [STAThread]
         static void Main(string[] args)
         {
             StartupDiagnostics.Initialize();
             try
             {
-                global::WinRT.ComWrappersSupport.InitializeComWrappers();
+                ComWrappersSupport.InitializeComWrappers();
                 StartupDiagnostics.Write("WinRT COM wrappers initialized");
 
-                Microsoft.UI.Xaml.Application.Start(_ =>
+                Application.Start(_ =>
                 {
                     try
                     {
