@@ -1429,7 +1429,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
                 // Only the persisted cache is available here, so the count is the number of cached
                 // summaries.
                 var messageCount = _state.CachedMessages.GetValueOrDefault(mailbox.Id)?.Count ?? 0;
-                var message = new MailboxHistoryEntry
+                var historyItem = new MailboxHistoryEntry
                 {
                     Address = mailbox.Address,
                     Label = mailbox.Label,
@@ -1437,7 +1437,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
                     RemovedAt = DateTimeOffset.Now,
                     MessagesReceived = messageCount
                 };
-                _state.History.Insert(0, message);
+                _state.History.Insert(0, historyItem);
             }
             _state.CachedMessages.Remove(mailbox.Id);
             _state.CachedCodes.Remove(mailbox.Id);
@@ -1665,8 +1665,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         _saveDebounce?.Cancel();
         _saveDebounce?.Dispose();
         _saveDebounce = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-        var token = _saveDebounce.Token;
-        _ = SaveDebouncedAsync(token);
+        _ = SaveDebouncedAsync(_saveDebounce.Token);
     }
 
     private async Task SaveDebouncedAsync(CancellationToken token)
