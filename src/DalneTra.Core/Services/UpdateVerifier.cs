@@ -22,9 +22,9 @@ public static class UpdateVerifier
         if (!Uri.TryCreate(manifest.Url, UriKind.Absolute, out var url) || url.Scheme != Uri.UriSchemeHttps) throw new InvalidDataException("Invalid update URL.");
 
         var digest = Convert.FromHexString(manifest.Sha256);
-        // The digest must decode to exactly 32 bytes, the size of a SHA-256 hash; odd-length or
-        // non-hex text throws FormatException.
-        if (digest.Length != 32) throw new InvalidDataException("Invalid update digest.");
+        // The digest must decode to exactly the size of a SHA-256 hash; odd-length or non-hex
+        // text throws FormatException.
+        if (digest.Length != SHA256.HashSizeInBytes) throw new InvalidDataException("Invalid update digest.");
 
         var normalizedDigest = Convert.ToHexString(digest).ToLowerInvariant();
         var payload = $"dalnetra-update-v2\n{version}\n{url.AbsoluteUri}\n{normalizedDigest}\n";
@@ -40,7 +40,7 @@ public static class UpdateVerifier
         try
         {
             var digest = Convert.FromHexString(manifest.Sha256);
-            if (digest.Length != 32) return false;
+            if (digest.Length != SHA256.HashSizeInBytes) return false;
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, FileOptions.SequentialScan);
             // The file hash is checked before the signature, so a mismatching download is rejected
             // without touching the key.
